@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Controls;
 using JalvoVan.NwExport.Core;
+using Application = Autodesk.Navisworks.Api.Application;
 
 namespace JalvoVan.NwExport.Navisworks
 {

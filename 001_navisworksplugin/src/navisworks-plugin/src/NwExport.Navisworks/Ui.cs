@@ -27,7 +27,7 @@ namespace JalvoVan.NwExport.Navisworks
             {
                 get
                 {
-                    return System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+                    return Autodesk.Navisworks.Api.Application.Gui.MainWindow.Handle;
                 }
             }
         }
