@@ -17,7 +17,11 @@ namespace ACadSharp
 
     public sealed class CadDocument
     {
-        public CadDocument(ACadVersion version) { Version = version; }
+        public CadDocument(ACadVersion version)
+        {
+            Version = version;
+            Layers.Add(new Layer("0") { Color = new Color(255, 255, 255) });   // every drawing holds layer 0
+        }
 
         public ACadVersion Version { get; }
         public CadHeader Header { get; } = new CadHeader();

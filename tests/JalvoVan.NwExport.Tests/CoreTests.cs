@@ -40,8 +40,12 @@ namespace JalvoVan.NwExport.Tests
         public void DwgWriter_WritesBlocksWithAttributesLayersColoursAndTheSiteOffset()
         {
             var def = Tetra();
+            var onLayerZero = Instance(def, Translated(250050, 6100020, 5), "Pump", "L1", "P-3");
+            var otherCase = Instance(def, Translated(250070, 6100020, 5), "Pump", "L1", "P-4");
+            onLayerZero.Layer = "";
+            otherCase.Layer = "PLANT L1";
             var model = Model(Instance(def, Translated(250010, 6100020, 5), "Pump", "L1", "P-1"),
-                              Instance(def, Translated(250030, 6100020, 5), "Pump", "L1", "P-2"));
+                              Instance(def, Translated(250030, 6100020, 5), "Pump", "L1", "P-2"), onLayerZero, otherCase);
             var path = Path.Combine(Fixture.TempDir(), "site.dwg");
             var writer = new DwgWriter(new ExportOptions { UseBlocks = true });
 
@@ -55,6 +59,9 @@ namespace JalvoVan.NwExport.Tests
             Assert.Equal(1, listing.Count(l => l.StartsWith("BLOCK RS_Pump_")));
             Assert.Contains(listing, l => l.StartsWith("INSERT RS_Pump_1 at (10,20,5)") && l.EndsWith("layer=Plant_L1 color=10,20,30"));
             Assert.Contains(listing, l => l.StartsWith("INSERT RS_Pump_1 at (30,20,5)"));
+            // a blank layer is the drawing's own layer 0; names differing only in case are one layer
+            Assert.Contains(listing, l => l.StartsWith("INSERT RS_Pump_1 at (50,20,5)") && l.Contains(" layer=0 "));
+            Assert.Contains(listing, l => l.StartsWith("INSERT RS_Pump_1 at (70,20,5)") && l.Contains(" layer=Plant_L1 "));
             Assert.Contains("ATTRIB ELEMENT_TAG=P-1", listing);
             Assert.Contains("ATTRIB ELEMENT_TAG=P-2", listing);
             Assert.Contains(listing, l => l.StartsWith("UCS RS_SITE_COORDS origin (-250000,-6100000,0)"));
@@ -98,7 +105,7 @@ namespace JalvoVan.NwExport.Tests
             Assert.Equal(2, ifc.Split('\n').Count(l => l.Contains("IFCBUILDINGSTOREY(")));
             Assert.Contains("IFCPROPERTYSINGLEVALUE('ELEMENT_TAG',$,IFCTEXT('T-1'),$)", ifc);
             Assert.Equal(2, ifc.Split('\n').Count(l => l.Contains("IFCPROPERTYSET(") && l.Contains("'Navisworks'")));
-            Assert.Contains("IFCCARTESIANPOINTLIST3D(((0,0,3),(0,1,3),(1,0,3),(0,0,4)))", ifc);
+            Assert.Contains("IFCCARTESIANPOINTLIST3D(((0.0,0.0,3.0),(0.0,1.0,3.0),(1.0,0.0,3.0),(0.0,0.0,4.0)))", ifc);   // REALs
         }
 
         [Fact]

@@ -39,10 +39,10 @@ namespace JalvoVan.NwExport.Core
     private int Next() { return ++_id; }
 
     // Invariant-culture, trimmed, and scientific-notation-free: IFC coordinates
-    // are plain decimals. Short threshold avoids giant 16-digit doubles.
+    // are plain decimals with a point, whole numbers too (REAL). Short threshold avoids giant 16-digit doubles.
     private static string F(double d)
     {
-      return d.ToString("0.######", CultureInfo.InvariantCulture);
+      return d.ToString("0.0#####", CultureInfo.InvariantCulture);
     }
 
     // IfcPropertySingleValue is a single-line scalar; an embedded newline

@@ -154,7 +154,7 @@ namespace JalvoVan.NwExport.Core
             name = SanitiseName(string.IsNullOrWhiteSpace(name) ? "0" : name);
             if (_layers.TryGetValue(name, out var l)) return l;
             l = new Layer(name) { Color = new Color(color.R, color.G, color.B) };
-            _doc.Layers.Add(l);
+            l = _doc.Layers.TryAdd(l);   // layer "0" is always there, and names match case-insensitively
             _layers[name] = l;
             return l;
         }
