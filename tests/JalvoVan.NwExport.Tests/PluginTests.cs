@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -125,14 +126,20 @@ namespace JalvoVan.NwExport.Tests
             string[] kinds =
             {
                 "string|Pump", "identifier|lcOaNode", "constant|Steel", "bool|true", "int|42", "double|0.25", "length|2.5",
-                "angle|1.5", "area|12", "volume|0.125", "date|2024-05-01T13:45:00", "point3d|1 2 3", "point2d|4 5", "none|"
+                "angle|1.5", "area|12", "volume|0.125", "date|2024-05-01T13:45:00", "point3d|1.5 2 3", "point2d|4 5.25", "none|"
             };
-            var model = Extract(new ExportOptions(), "<item name=\"site.nwd\">" + Fixture.Part("Part", inner: string.Concat(
-                kinds.Select(k => Fixture.Property("Kinds", k.Split('|')[0], k.Split('|')[1], k.Split('|')[0])))) + "</item>");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma must not reach the text
+            try
+            {
+                var model = Extract(new ExportOptions(), "<item name=\"site.nwd\">" + Fixture.Part("Part", inner: string.Concat(
+                    kinds.Select(k => Fixture.Property("Kinds", k.Split('|')[0], k.Split('|')[1], k.Split('|')[0])))) + "</item>");
 
-            Assert.Equal(new[] { "Pump", "lcOaNode", "Steel", "Yes", "42", "0.25", "2.5", "1.5", "12", "0.125",
-                                 "2024-05-01 13:45:00", "1,2,3", "4,5", "" },
-                         kinds.Select(k => model.Instances[0].Attributes["KINDS_" + k.Split('|')[0].ToUpperInvariant()]));
+                Assert.Equal(new[] { "Pump", "lcOaNode", "Steel", "Yes", "42", "0.25", "2.5", "1.5", "12", "0.125",
+                                     "2024-05-01 13:45:00", "1.5,2,3", "4,5.25", "" },
+                             kinds.Select(k => model.Instances[0].Attributes["KINDS_" + k.Split('|')[0].ToUpperInvariant()]));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

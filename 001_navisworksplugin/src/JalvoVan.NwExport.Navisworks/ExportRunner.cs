@@ -57,9 +57,9 @@ namespace JalvoVan.NwExport.Navisworks
         {
           SolidConverter.Result conv = null;
           var task = System.Threading.Tasks.Task.Run(() => conv =
-            SolidConverter.Convert(outputPath, listPath, options.ExplodeToLoose, 60, progPath));
+            SolidConverter.Convert(outputPath, listPath, options.ExplodeToLoose, 60, progPath, ct));
           // Poll the converter's progress file so the bar fills instead of sitting still, then snap to 100 at the end.
-          while (!task.Wait(300))
+          while (!task.Wait(300, ct))
           {
             var p = SolidConverter.ReadProgress(progPath);
             if (p.Item2 > 0 && write != null) write.Report((p.Item1, p.Item2));   // item1=done, item2=total

@@ -60,7 +60,8 @@ namespace JalvoVan.NwExport.Navisworks
       return null;
     }
 
-    public static Result Convert(string dwgPath, string blockListPath, bool explodeToLoose, int timeoutMinutes, string progressPath)
+    public static Result Convert(string dwgPath, string blockListPath, bool explodeToLoose, int timeoutMinutes, string progressPath,
+      System.Threading.CancellationToken ct = default)
     {
       var found = Find();
       if (found == null)
@@ -78,6 +79,7 @@ namespace JalvoVan.NwExport.Navisworks
           RedirectStandardOutput = true
         };
         using (var p = Process.Start(psi))
+        using (ct.Register(() => { try { p.Kill(); } catch { } }))   // the export was cancelled: stop AutoCAD
         {
           var output = p.StandardOutput.ReadToEndAsync();
           if (!p.WaitForExit(timeoutMinutes * 60000))

@@ -52,7 +52,7 @@ namespace JalvoVan.NwExport.Navisworks
             if (v.IsPoint3D)
             {
                 Point3D p = v.ToPoint3D();
-                return string.Format(
+                return string.Format(invariant,
                     "{0:G17},{1:G17},{2:G17}",
                     p.X, p.Y, p.Z);
             }
@@ -60,7 +60,7 @@ namespace JalvoVan.NwExport.Navisworks
             if (v.IsPoint2D)
             {
                 Point2D p = v.ToPoint2D();
-                return string.Format(
+                return string.Format(invariant,
                     "{0:G17},{1:G17}",
                     p.X, p.Y);
             }
