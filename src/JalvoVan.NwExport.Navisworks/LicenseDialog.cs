@@ -81,10 +81,10 @@ namespace JalvoVan.NwExport.Navisworks
       var update = UpdateChecker.Check();
       if (update.Available) ver.Text += "   -   version " + update.Version + " is available";
 
-      Refresh_();
+      ShowStatus();
     }
 
-    private void Refresh_()
+    private void ShowStatus()
     {
       var s = LicenseManager.Check();
       if (s.Licensed)
@@ -139,7 +139,7 @@ namespace JalvoVan.NwExport.Navisworks
         else MessageBox.Show(this, string.IsNullOrEmpty(s.Message)
           ? "Could not reach the licence server. Check your internet connection and try again." : s.Message, "RSXP");
       }
-      finally { Cursor = Cursors.Default; _activate.Enabled = true; Refresh_(); }
+      finally { Cursor = Cursors.Default; _activate.Enabled = true; ShowStatus(); }
     }
 
     // "2026-06-20T03:40:04Z" -> "20 Jun".
@@ -162,7 +162,7 @@ namespace JalvoVan.NwExport.Navisworks
       finally { Cursor = Cursors.Default; }
       if (done) MessageBox.Show(this, "Released. You can now activate this licence on another machine.", "RSXP");
       else MessageBox.Show(this, "Could not reach the licence server to release this machine. Check your internet connection and try again.", "RSXP");
-      Refresh_();
+      ShowStatus();
     }
   }
 }

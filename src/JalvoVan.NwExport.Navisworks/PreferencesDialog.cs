@@ -10,8 +10,8 @@ namespace JalvoVan.NwExport.Navisworks
     /// </summary>
     internal sealed class PreferencesDialog : Form
     {
-        private const int Margin = 16;
-        private const int Width_ = 500;
+        private const int DialogMargin = 16;
+        private const int DialogWidth = 500;
 
         private readonly RadioButton _mesh = new RadioButton();
         private readonly RadioButton _solid = new RadioButton();
@@ -44,7 +44,7 @@ namespace JalvoVan.NwExport.Navisworks
             MinimizeBox = false;
             MaximizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(Width_, 400);
+            ClientSize = new Size(DialogWidth, 400);
 
             Head("How should the geometry be written?");
 
@@ -63,7 +63,7 @@ namespace JalvoVan.NwExport.Navisworks
             {
                 Text = SolidConverter.StatusText(),
                 AutoSize = true,
-                MaximumSize = new Size(Width_ - 52, 0),
+                MaximumSize = new Size(DialogWidth - 52, 0),
                 ForeColor = have ? Color.FromArgb(0, 120, 0) : Color.FromArgb(176, 0, 0),
                 Location = new Point(36, _y)
             };
@@ -88,7 +88,7 @@ namespace JalvoVan.NwExport.Navisworks
                 if (UnitChoices[i].Value == (s.Units ?? ""))
                     _units.SelectedIndex = i;
             }
-            _units.SetBounds(Margin, _y, 220, 24);
+            _units.SetBounds(DialogMargin, _y, 220, 24);
             Controls.Add(_units);
             _y += 34;
             _y += 8;
@@ -96,11 +96,11 @@ namespace JalvoVan.NwExport.Navisworks
             Head("IFC levels (storeys)");
             Note("Group IFC elements into storeys by this property. 'None' keeps a single flat building.");
             _level.DropDownStyle = ComboBoxStyle.DropDownList;
-            _level.SetBounds(Margin, _y, ClientSize.Width - Margin * 2 - 96, 24);
+            _level.SetBounds(DialogMargin, _y, ClientSize.Width - DialogMargin * 2 - 96, 24);
             var detect = new Button
             {
                 Text = "Detect",
-                Location = new Point(ClientSize.Width - Margin - 88, _y - 1),
+                Location = new Point(ClientSize.Width - DialogMargin - 88, _y - 1),
                 Size = new Size(88, 26)
             };
             var detectTip = new ToolTip();
@@ -114,8 +114,8 @@ namespace JalvoVan.NwExport.Navisworks
 
             var save = new Button { Text = "Save", DialogResult = DialogResult.OK, Size = new Size(84, 28) };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Size = new Size(84, 28) };
-            save.Location = new Point(ClientSize.Width - Margin - 84 * 2 - 8, _y);
-            cancel.Location = new Point(ClientSize.Width - Margin - 84, _y);
+            save.Location = new Point(ClientSize.Width - DialogMargin - 84 * 2 - 8, _y);
+            cancel.Location = new Point(ClientSize.Width - DialogMargin - 84, _y);
             AcceptButton = save;
             CancelButton = cancel;
             Controls.Add(save);
@@ -150,7 +150,7 @@ namespace JalvoVan.NwExport.Navisworks
                 Text = text,
                 AutoSize = true,
                 Font = new Font(Font, FontStyle.Bold),
-                Location = new Point(Margin, _y)
+                Location = new Point(DialogMargin, _y)
             };
             Controls.Add(l);
             _y += l.PreferredHeight + 6;
@@ -158,7 +158,7 @@ namespace JalvoVan.NwExport.Navisworks
 
         private void Option(ButtonBase b)
         {
-            b.SetBounds(Margin, _y, ClientSize.Width - Margin * 2, 20);
+            b.SetBounds(DialogMargin, _y, ClientSize.Width - DialogMargin * 2, 20);
             Controls.Add(b);
             _y += 22;
         }
@@ -169,9 +169,9 @@ namespace JalvoVan.NwExport.Navisworks
             {
                 Text = text,
                 AutoSize = true,
-                MaximumSize = new Size(Width_ - 52, 0),
+                MaximumSize = new Size(DialogWidth - 52, 0),
                 ForeColor = SystemColors.GrayText,
-                Location = new Point(Margin + 20, _y)
+                Location = new Point(DialogMargin + 20, _y)
             };
             Controls.Add(l);
             _y += l.PreferredHeight + 10;

@@ -15,7 +15,7 @@ namespace JalvoVan.NwExport.Navisworks
         public string LevelProperty = "";
         public string Units = "";
 
-        private static string Path_
+        private static string SettingsPath
         {
             get
             {
@@ -30,9 +30,9 @@ namespace JalvoVan.NwExport.Navisworks
             var s = new RsSettings();
             try
             {
-                if (File.Exists(Path_))
+                if (File.Exists(SettingsPath))
                 {
-                    foreach (string line in File.ReadAllLines(Path_))
+                    foreach (string line in File.ReadAllLines(SettingsPath))
                     {
                         int eq = line.IndexOf('=');
                         if (eq <= 0)
@@ -58,9 +58,9 @@ namespace JalvoVan.NwExport.Navisworks
         {
             try
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_));
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(SettingsPath));
                 File.WriteAllText(
-                    Path_,
+                    SettingsPath,
                     "DefaultSolids=" + (DefaultSolids ? "1" : "0") + Environment.NewLine +
                     "DefaultLoose=" + (DefaultLoose ? "1" : "0") + Environment.NewLine +
                     "PropertyCategories=" + PropertyCategories + Environment.NewLine +
