@@ -204,14 +204,13 @@ namespace JalvoVan.NwExport.Core
         case "feet":
         {
           double millimetresPerUnit = u == "inches" ? 25.4 : 304.8;
-          double lengthScale = millimetresPerUnit;
           string label = u == "inches" ? "INCH" : "FOOT";
 
           int mUnit = Next();
           L(mUnit, "IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.)");
 
           int measure = Next();
-          L(measure, "IFCMEASUREWITHUNIT(IFCLENGTHMEASURE(" + F(lengthScale) + "),#" + mUnit + ")");
+          L(measure, "IFCMEASUREWITHUNIT(IFCLENGTHMEASURE(" + F(millimetresPerUnit) + "),#" + mUnit + ")");
 
           int conv = Next();
           L(conv, "IFCCONVERSIONBASEDUNIT(#" + DimLength() + ",.LENGTHUNIT.,"
@@ -364,18 +363,17 @@ namespace JalvoVan.NwExport.Core
         L(faceSet, "IFCTRIANGULATEDFACESET(#" + ptList + ",$,$,(" + idxs + "),$)");
 
         // Colour styling. Cache per distinct colour; SurfaceStyle per colour.
-        int colourKey = (inst.Color.Item1 << 16) | (inst.Color.Item2 << 8) | inst.Color.Item3;
+        int colourKey = (inst.Color.R << 16) | (inst.Color.G << 8) | inst.Color.B;
         if (!byColor.TryGetValue(colourKey, out int styleId))
         {
           int rgb = Next();
-          L(rgb, "IFCCOLOURRGB($," + F(inst.Color.Item1 / 255.0) + "," +
-                F(inst.Color.Item2 / 255.0) + "," + F(inst.Color.Item3 / 255.0) + ")");
+          L(rgb, "IFCCOLOURRGB($," + F(inst.Color.R / 255.0) + "," +
+                F(inst.Color.G / 255.0) + "," + F(inst.Color.B / 255.0) + ")");
           int shading = Next();
           L(shading, "IFCSURFACESTYLESHADING(#" + rgb + ",$)");
-          int style = Next();
-          L(style, "IFCSURFACESTYLE($,.BOTH.,(#" + shading + "))");
-          styleId = style;
-          byColor[colourKey] = style;
+          styleId = Next();
+          L(styleId, "IFCSURFACESTYLE($,.BOTH.,(#" + shading + "))");
+          byColor[colourKey] = styleId;
         }
         L(Next(), "IFCSTYLEDITEM(#" + faceSet + ",(#" + styleId + "),$)");
 
