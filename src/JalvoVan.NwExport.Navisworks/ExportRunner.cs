@@ -62,7 +62,7 @@ namespace JalvoVan.NwExport.Navisworks
           while (!task.Wait(300, ct))
           {
             var p = SolidConverter.ReadProgress(progPath);
-            if (p.Item2 > 0 && write != null) write.Report((p.Item1, p.Item2));   // item1=done, item2=total
+            if (p.Total > 0 && write != null) write.Report((p.Done, p.Total));
           }
           if (write != null) write.Report((1, 1));
           solidMessage = conv.Message + string.Format("\n({0} of {1} parts were watertight enough to attempt as solids; the rest become surfaces.)",

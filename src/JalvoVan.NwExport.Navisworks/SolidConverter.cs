@@ -106,7 +106,7 @@ namespace JalvoVan.NwExport.Navisworks
     }
 
     // (done, total) from the progress file the script writes; (0, 0) while nothing readable is there.
-    public static (int, int) ReadProgress(string progressPath)
+    public static (int Done, int Total) ReadProgress(string progressPath)
     {
       try
       {
